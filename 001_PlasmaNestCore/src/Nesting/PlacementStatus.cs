@@ -1,0 +1,11 @@
+namespace PlasmaNest.Core.Nesting;
+
+/// <summary>
+/// Result of checking one placement.
+/// </summary>
+public enum PlacementStatus
+{
+    Valid,
+    Collision,
+    OutsideSheet
+}

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using PlasmaNest.Core.Interfaces;
+
+namespace PlasmaNest.Project;
+
+/// <summary>
+/// Periodically writes a recovery copy of the active project while it has unsaved changes; the
+/// interval and on/off setting are read once, from the project active at Start.
+/// </summary>
+public sealed class AutoSaveService : IDisposable
+{
+    private readonly IProjectService _projectService;
+    private readonly IProjectSerializer _serializer;
+    private Timer? _timer;
+
+    public AutoSaveService(IProjectService projectService, IProjectSerializer serializer)
+    {
+        _projectService = projectService;
+        _serializer = serializer;
+    }
+
+    public void Start()
+    {
+        var settings = _projectService.Current.AutoSave;
+        if (!settings.Enabled)
+            return;
+
+        // An async lambda in a Timer callback is async void, so an exception from AutoSave is not
+        // caught here.
+        _timer = new Timer(
+            async _ => await AutoSave(),
+            null,
+            TimeSpan.FromMinutes(settings.IntervalMinutes),
+            TimeSpan.FromMinutes(settings.IntervalMinutes));
+    }
+
+    private async Task AutoSave()
+    {
+        if (!_projectService.HasActiveSession || !_projectService.Metadata.IsDirty)
+            return;
+
+        // An unsaved project has an empty path, whose directory is null, so its recovery file goes
+        // to the current directory; all projects in one directory share this file name.
+        var dir = Path.GetDirectoryName(_projectService.Metadata.FilePath) ?? Environment.CurrentDirectory;
+        var path = Path.Combine(dir, "recovery.autosave");
+        await _serializer.SaveRecoveryAsync(_projectService.Current, path);
+    }
+
+    public void Dispose() => _timer?.Dispose();
+}
