@@ -465,23 +465,23 @@ public sealed class ClipperNestingEngine : INestingEngine
     {
         var sheet = request.Sheet;
         var part = request.Parts.FirstOrDefault(p => p.Id == placement.PartDefinitionId);
-        // An unknown part or missing geometry is reported as OutOfBounds, because this status has
+        // An unknown part or missing geometry is reported as OutsideSheet, because this status has
         // no separate value for it.
         if (part is null)
-            return PlacementStatus.OutOfBounds;
+            return PlacementStatus.OutsideSheet;
         if (!geometries.TryGetValue(part.GeometryDocumentId, out var doc))
-            return PlacementStatus.OutOfBounds;
+            return PlacementStatus.OutsideSheet;
 
         var bounds = PlacementTransform.GetPlacementBounds(doc, placement);
         if (!bounds.IsValid)
-            return PlacementStatus.OutOfBounds;
+            return PlacementStatus.OutsideSheet;
 
         // Unlike CanPlace, this check has no tolerance, and the upper limit is taken from the full
         // sheet size minus the right and top margins.
         if (bounds.MinX < sheet.LeftMargin || bounds.MinY < sheet.BottomMargin ||
             bounds.MaxX > sheet.Width - sheet.RightMargin ||
             bounds.MaxY > sheet.Height - sheet.TopMargin)
-            return PlacementStatus.OutOfBounds;
+            return PlacementStatus.OutsideSheet;
 
         // The placement being checked is excluded by instance ID, so a placement can be validated
         // against the request set it belongs to.
@@ -492,11 +492,11 @@ public sealed class ClipperNestingEngine : INestingEngine
             {
                 if (PlacementTransform.PartsMaterialOverlap(
                         doc, placement, otherDoc, other, request.PartSpacing))
-                    return PlacementStatus.Overlapping;
+                    return PlacementStatus.Collision;
             }
         }
 
-        return PlacementStatus.Ok;
+        return PlacementStatus.Valid;
     }
 
     public bool CheckCollisions(IReadOnlyList<PartPlacement> placements, NestRequest request,
@@ -529,16 +529,16 @@ public sealed class ClipperNestingEngine : INestingEngine
 
     private static double[] GetRotations(RotationMode requestMode, RotationMode partMode)
     {
-        // FreeAngle at the request level defers to the part's own mode. Any other request mode
+        // Free at the request level defers to the part's own mode. Any other request mode
         // overrides every part.
-        var mode = requestMode == RotationMode.FreeAngle ? partMode : requestMode;
+        var mode = requestMode == RotationMode.Free ? partMode : requestMode;
         return mode switch
         {
             RotationMode.Fixed0 => new[] { 0.0 },
             RotationMode.Fixed90 => new[] { 90.0 },
             RotationMode.Fixed180 => new[] { 180.0 },
             RotationMode.Fixed270 => new[] { 270.0 },
-            RotationMode.FreeAngle => new[] { 0.0, 90, 180, 270 },
+            RotationMode.Free => new[] { 0.0, 90, 180, 270 },
             RotationMode.FreeAngleFine => new[] { 0.0, 45, 90, 135, 180, 225, 270, 315 },
             _ => new[] { 0.0, 90, 180, 270 }
         };

@@ -93,7 +93,7 @@ public sealed class ProjectSerializer : IProjectSerializer
         }
     }
 
-    public async Task<(ProjectDocument project, Dictionary<Guid, GeometryDocument> geometries)> LoadAsync(
+    public async Task<(ProjectDocument Project, Dictionary<Guid, GeometryDocument> Geometries)> LoadAsync(
         string filePath,
         CancellationToken cancellationToken = default)
     {

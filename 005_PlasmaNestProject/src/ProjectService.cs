@@ -193,7 +193,7 @@ public sealed class ProjectService : IProjectService
         _active.PanY = panY;
     }
 
-    public (double zoom, float panX, float panY) GetCamera()
+    public (double Zoom, float PanX, float PanY) GetCamera()
     {
         if (_active is not null)
             return (_active.Zoom, _active.PanX, _active.PanY);

@@ -46,9 +46,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
             var isSmallHole = contour.HoleDiameter is { } d && d < options.SmallHoleThreshold;
             var contourOffset = options.ContourMethod switch
             {
-                ContourMethod.OnPath => 0.0,
-                ContourMethod.InsideContour => -options.KerfWidth / 2.0,
-                ContourMethod.OutsideContour => options.KerfWidth / 2.0,
+                ContourMethod.NoOffset => 0.0,
+                ContourMethod.OffsetInside => -options.KerfWidth / 2.0,
+                ContourMethod.OffsetOutside => options.KerfWidth / 2.0,
                 _ => 0.0
             };
 
@@ -500,9 +500,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
     /// </summary>
     private static bool LeadTowardLoopInterior(ContourKind kind, ContourMethod method)
     {
-        if (kind == ContourKind.InteriorHole)
+        if (kind == ContourKind.Inner)
             return true;
-        return method != ContourMethod.OutsideContour;
+        return method != ContourMethod.OffsetOutside;
     }
 
     public static double GetSegmentFeed(
@@ -579,7 +579,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         foreach (var contour in contours.Where(c => c.IsClosed))
         {
             var area = Math.Abs(PolygonArea(contour.Points));
-            if (contour.Kind == ContourKind.InteriorHole)
+            if (contour.Kind == ContourKind.Inner)
                 total -= area;
             else
                 total += area;
@@ -635,7 +635,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         // In this mode each placed part is cut as a block, ordered by the bottom-left corner of
         // its contours. Each block starts its travel from where the previous block's last pierce
         // was.
-        if (options.CutOrder == CutOrderMode.LeftToRightBottomToTop)
+        if (options.CutOrder == CutOrderMode.ByPart)
         {
             var contoursByPart = contours
                 .Where(c => c.PartInstanceId is not null)
@@ -772,7 +772,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
 
         while (remaining.Count > 0)
         {
-            // ClosedHole contours wait until every other contour of the same part is done. If
+            // Outer contours wait until every other contour of the same part is done. If
             // nothing is available, all remaining contours are allowed so the loop always ends.
             var candidates = preferHolesFirst
                 ? remaining.Where(c => IsContourAvailable(c, closed, completed)).ToList()
@@ -817,7 +817,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         IReadOnlyList<Contour> allContours,
         ISet<Guid> completed)
     {
-        if (contour.Kind != ContourKind.ClosedHole)
+        if (contour.Kind != ContourKind.Outer)
             return true;
 
         var partId = contour.PartInstanceId;
@@ -826,7 +826,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
 
         return !allContours.Any(c =>
             c.PartInstanceId == partId &&
-            c.Kind != ContourKind.ClosedHole &&
+            c.Kind != ContourKind.Outer &&
             !completed.Contains(c.Id));
     }
 
@@ -841,9 +841,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         // and each group continues from the end of the previous one.
         var smallHoles = closed.Where(c => c.HoleDiameter is { } d && d < smallHoleThreshold).ToList();
         var smallHoleIds = smallHoles.Select(c => c.Id).ToHashSet();
-        var holes = closed.Where(c => c.Kind == ContourKind.InteriorHole && !smallHoleIds.Contains(c.Id)).ToList();
-        var parts = closed.Where(c => c.Kind != ContourKind.InteriorHole && c.Kind != ContourKind.ClosedHole && !smallHoleIds.Contains(c.Id)).ToList();
-        var closedHoles = closed.Where(c => c.Kind == ContourKind.ClosedHole).ToList();
+        var holes = closed.Where(c => c.Kind == ContourKind.Inner && !smallHoleIds.Contains(c.Id)).ToList();
+        var parts = closed.Where(c => c.Kind != ContourKind.Inner && c.Kind != ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
+        var closedHoles = closed.Where(c => c.Kind == ContourKind.Outer).ToList();
 
         var current = start == default ? Point2D.Origin : start;
         var ordered = new List<Contour>(closed.Count);
@@ -890,7 +890,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         return main.Select(p => new Point2D(p.X / Scale, p.Y / Scale)).ToList();
     }
 
-    public static Point2D CalculateLeadInStart(Point2D start, Point2D next, ToolpathGenerationOptions options, ContourKind kind = ContourKind.ClosedHole, bool pathClockwise = false)
+    public static Point2D CalculateLeadInStart(Point2D start, Point2D next, ToolpathGenerationOptions options, ContourKind kind = ContourKind.Outer, bool pathClockwise = false)
     {
         var dx = next.X - start.X;
         var dy = next.Y - start.Y;
@@ -903,9 +903,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
 
         return options.LeadInType switch
         {
-            LeadType.TangentArc => CreateArcLeadStart(start, tx, ty, nx, ny, GetLeadInArcRadius(options)),
-            LeadType.Radial => new Point2D(start.X + nx * options.LeadInLength, start.Y + ny * options.LeadInLength),
-            LeadType.LeadOut => new Point2D(start.X - tx * options.LeadInLength, start.Y - ty * options.LeadInLength),
+            LeadType.Arc => CreateArcLeadStart(start, tx, ty, nx, ny, GetLeadInArcRadius(options)),
+            LeadType.Perpendicular => new Point2D(start.X + nx * options.LeadInLength, start.Y + ny * options.LeadInLength),
+            LeadType.Tangent => new Point2D(start.X - tx * options.LeadInLength, start.Y - ty * options.LeadInLength),
             _ => CalculateLineLeadInStart(start, nx, ny, options)
         };
     }
@@ -972,7 +972,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         if (options.LeadInType == LeadType.None)
             return;
 
-        if (options.LeadInType == LeadType.TangentArc)
+        if (options.LeadInType == LeadType.Arc)
         {
             var arc = CalculateLeadInArc(leadInStart, contourStart, next, options, kind, pathClockwise);
             segments.Add(new ArcMoveSegment(
@@ -988,8 +988,8 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         // Straight lead types become a single move to the contour start. The rapid has already
         // placed the torch at the lead's start point.
         if (options.LeadInType == LeadType.Line ||
-            options.LeadInType == LeadType.Radial ||
-            options.LeadInType == LeadType.LeadOut)
+            options.LeadInType == LeadType.Perpendicular ||
+            options.LeadInType == LeadType.Tangent)
         {
             segments.Add(new LeadInSegment(contourStart.X, contourStart.Y, feed));
         }
@@ -1018,7 +1018,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         // the closing move ended.
         var contourEnd = new Point2D(Round3(contourStart.X), Round3(contourStart.Y));
 
-        if (options.LeadOutType == LeadType.TangentArc)
+        if (options.LeadOutType == LeadType.Arc)
         {
             var radius = GetLeadOutArcRadius(options);
             var arcCenter = new Point2D(contourEnd.X + nx * radius, contourEnd.Y + ny * radius);
@@ -1032,8 +1032,8 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
 
         var leadOutEnd = options.LeadOutType switch
         {
-            LeadType.Radial => new Point2D(contourEnd.X + nx * options.LeadOutLength, contourEnd.Y + ny * options.LeadOutLength),
-            LeadType.LeadOut => new Point2D(contourEnd.X + tx * options.LeadOutLength, contourEnd.Y + ty * options.LeadOutLength),
+            LeadType.Perpendicular => new Point2D(contourEnd.X + nx * options.LeadOutLength, contourEnd.Y + ny * options.LeadOutLength),
+            LeadType.Tangent => new Point2D(contourEnd.X + tx * options.LeadOutLength, contourEnd.Y + ty * options.LeadOutLength),
             _ => new Point2D(contourEnd.X + tx * options.LeadOutLength, contourEnd.Y + ty * options.LeadOutLength)
         };
 

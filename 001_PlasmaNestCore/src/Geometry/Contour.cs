@@ -20,7 +20,7 @@ public sealed class Contour
     public double? HoleDiameter { get; set; }
 
     /// <summary>True when the contour forms a closed loop suitable for cutting.</summary>
-    public bool IsClosed => Kind != ContourKind.Unknown && Points.Count > 2;
+    public bool IsClosed => Kind != ContourKind.Open && Points.Count > 2;
 
     public BoundingBox GetBounds()
     {

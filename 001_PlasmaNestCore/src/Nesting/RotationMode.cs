@@ -10,5 +10,9 @@ public enum RotationMode
     Fixed180,
     Fixed270,
     Fixed90Steps,
-    Free
+    Free,
+    /// <summary>
+    /// Steps of 45 degrees.
+    /// </summary>
+    FreeAngleFine
 }

@@ -18,7 +18,7 @@ public sealed class AppUserSettings
     public double YMax { get; set; } = 3000;
     public double ZMin { get; set; }
     public double ZMax { get; set; } = 100;
-    public MachineOriginCorner Origin { get; set; } = MachineOriginCorner.FrontLeft;
+    public MachineOriginCorner Origin { get; set; } = MachineOriginCorner.BottomLeft;
     public Guid? DefaultMachineId { get; set; }
     public Guid? LastSelectedToolId { get; set; }
     public Guid? LastSelectedToolpathPresetId { get; set; }
