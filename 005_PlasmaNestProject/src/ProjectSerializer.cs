@@ -147,11 +147,11 @@ public sealed class ProjectSerializer : IProjectSerializer
         Directory.CreateDirectory(backupDir);
 
         // The timestamp format sorts as text in time order, which the descending name sort below
-        // relies on to keep the newest maxBackups files; two backups in the same second make
-        // File.Copy throw because the name already exists.
-        var backupName = $"{baseName}_{DateTime.Now:yyyyMMdd_HHmmss}.pnest";
+        // relies on to keep the newest maxBackups files; it carries milliseconds, and a backup
+        // made within the same millisecond replaces the earlier one.
+        var backupName = $"{baseName}_{DateTime.Now:yyyyMMdd_HHmmss_fff}.pnest";
         var backupPath = Path.Combine(backupDir, backupName);
-        File.Copy(projectFilePath, backupPath);
+        File.Copy(projectFilePath, backupPath, overwrite: true);
 
         var existingBackups = Directory.GetFiles(backupDir, $"{baseName}_*.pnest")
             .OrderByDescending(f => f)
