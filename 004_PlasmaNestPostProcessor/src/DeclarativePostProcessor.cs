@@ -44,17 +44,15 @@ public sealed class DeclarativePostProcessor : IPostProcessor
 
         void Emit(string text, int? segIndex = null, Guid? opId = null)
         {
-            // The text uses the number before the increment while LineNumber stores it after, so
-            // "N0000" carries LineNumber 10, "N0010" carries 20.
-            var formatted = $"N{lineNum:D4} {text}";
-            lineNum += 10;
+            // LineNumber is the N number printed on the line: "N0000" carries 0, "N0010" carries 10.
             doc.Lines.Add(new GCodeLine
             {
                 LineNumber = lineNum,
-                Text = formatted,
+                Text = $"N{lineNum:D4} {text}",
                 ToolpathSegmentIndex = segIndex,
                 OperationId = opId,
             });
+            lineNum += 10;
         }
 
         void EmitBlock(string blockName)

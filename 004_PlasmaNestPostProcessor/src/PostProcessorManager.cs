@@ -37,13 +37,13 @@ public sealed class PostProcessorManager : IPostProcessorManager
         if (def == null)
             return null;
 
-        // With no target directory the copy goes to the source folder, so source and target paths
-        // are equal.
+        // With no target directory the file stays in its own folder and is only registered.
         targetDirectory ??= Path.GetDirectoryName(sourcePath) ?? ".";
         Directory.CreateDirectory(targetDirectory);
         var targetPath = Path.Combine(targetDirectory, Path.GetFileName(sourcePath));
         // Overwrites any file of the same name already in the target folder.
-        File.Copy(sourcePath, targetPath, overwrite: true);
+        if (!string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(targetPath), StringComparison.Ordinal))
+            File.Copy(sourcePath, targetPath, overwrite: true);
 
         // The entry records the source path, not the copied file's path.
         Register(def, sourcePath);
