@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using Clipper2Lib;
 using PlasmaNest.Core.Geometry;
 using PlasmaNest.Core.Nesting;
@@ -28,7 +30,7 @@ public static class PlacementTransform
     /// <summary>
     /// Grid steps per axis when anchors are sampled inside a hole.
     /// </summary>
-    private const int AnchorGridSteps = 12;
+    private const int AnchorGridSteps = 8;
 
     public static Point2D TransformPoint(Point2D point, PartPlacement placement)
     {
@@ -64,11 +66,8 @@ public static class PlacementTransform
 
     public static BoundingBox GetPlacementBounds(GeometryDocument document, PartPlacement placement)
     {
-        var box = BoundingBox.Empty;
-        foreach (var contour in document.Contours)
-            foreach (var p in contour.Points)
-                box = box.Expand(TransformPoint(p, placement));
-        return box;
+        var box = GetShape(document, placement).Bounds;
+        return box.IsValid ? new BoundingBox(box.MinX + placement.X, box.MinY + placement.Y, box.MaxX + placement.X, box.MaxY + placement.Y) : box;
     }
 
     public static BoundingBox GetDocumentBounds(GeometryDocument document)
@@ -96,7 +95,8 @@ public static class PlacementTransform
                 var boundary = TransformContour(hole, placement);
                 var holePath = ToPath(boundary.Points);
                 var obstacles = items
-                    .Where(o => !ReferenceEquals(o.Placement, placement) && IsInsideHole(o.Document, o.Placement, holePath, 0))
+                    .Where(o => !ReferenceEquals(o.Placement, placement) && Contains(hostBounds, GetPlacementBounds(o.Document, o.Placement))
+                                && IsInsideHole(o.Document, o.Placement, holePath, 0))
                     .ToList();
                 var freeArea = Math.Abs(Clipper.Area(holePath)) - obstacles.Sum(o => Math.Abs(Clipper.Area(GetMaterial(o.Document, o.Placement))));
                 if (freeArea >= MinCavityArea)
@@ -116,7 +116,6 @@ public static class PlacementTransform
         IReadOnlyList<(GeometryDocument Document, PartPlacement Placement)> obstacles,
         double spacing)
     {
-        var holePath = ToPath(boundary.Points);
         var bounds = boundary.GetBounds();
         if (!bounds.IsValid)
             return [];
@@ -136,7 +135,7 @@ public static class PlacementTransform
         }
 
         return candidates
-            .Where(p => Clipper.PointInPolygon(new PointD(p.X, p.Y), holePath, Precision) == PointInPolygonResult.IsInside)
+            .Where(p => IsInside(p, boundary.Points))
             .Where(p => !obstacleBounds.Any(b => p.X > b.MinX - spacing && p.X < b.MaxX + spacing &&
                                                 p.Y > b.MinY - spacing && p.Y < b.MaxY + spacing))
             .Distinct()
@@ -177,7 +176,10 @@ public static class PlacementTransform
         IReadOnlyList<(GeometryDocument Document, PartPlacement Placement)> obstacles,
         double spacing)
     {
-        if (!IsInsideHole(document, placement, ToPath(boundary.Points), spacing))
+        var grow = spacing - Tolerance;
+        var bounds = GetPlacementBounds(document, placement);
+        if (!Contains(boundary.GetBounds(), new BoundingBox(bounds.MinX - grow, bounds.MinY - grow, bounds.MaxX + grow, bounds.MaxY + grow)) ||
+            !IsInsideHole(document, placement, ToPath(boundary.Points), spacing))
             return false;
 
         return !obstacles.Any(o => PartsMaterialOverlap(document, placement, o.Document, o.Placement, spacing));
@@ -193,10 +195,11 @@ public static class PlacementTransform
         PartPlacement hostPlacement,
         double spacing)
     {
-        return hostDocument.Contours
-            .Where(c => c.Kind == ContourKind.Inner && c.IsClosed)
+        if (!Contains(GetPlacementBounds(hostDocument, hostPlacement), GetPlacementBounds(candidateDocument, candidatePlacement)))
+            return false;
+        return GetShape(hostDocument, hostPlacement).Holes
             .Any(hole => IsInsideHole(candidateDocument, candidatePlacement,
-                ToPath(TransformContour(hole, hostPlacement).Points), spacing));
+                Clipper.TranslatePath(hole, hostPlacement.X, hostPlacement.Y), spacing));
     }
 
     /// <summary>
@@ -218,7 +221,7 @@ public static class PlacementTransform
             boundsA.MinY - grow >= boundsB.MaxY || boundsB.MinY >= boundsA.MaxY + grow)
             return false;
 
-        var grown = Grow(GetMaterial(documentA, placementA), grow);
+        var grown = GetGrownMaterial(documentA, placementA, grow);
         var overlap = Clipper.Intersect(grown, GetMaterial(documentB, placementB), FillRule.NonZero, Precision);
         return Math.Abs(Clipper.Area(overlap)) > 1e-6;
     }
@@ -226,13 +229,59 @@ public static class PlacementTransform
     /// <summary>
     /// Outer contours less the holes inside them, in sheet coordinates.
     /// </summary>
-    private static PathsD GetMaterial(GeometryDocument document, PartPlacement placement)
+    private static PathsD GetMaterial(GeometryDocument document, PartPlacement placement) =>
+        Clipper.TranslatePaths(GetShape(document, placement).Material, placement.X, placement.Y);
+
+    /// <summary>
+    /// The part mirrored and rotated but not moved: its bounds, material and holes. Kept per
+    /// document, orientation and mirror, and built again once the document's contours change.
+    /// </summary>
+    private static Shape GetShape(GeometryDocument document, PartPlacement placement)
     {
-        var paths = new PathsD();
-        foreach (var contour in document.Contours.Where(c => c.IsClosed))
-            paths.Add(ToPath(TransformContour(contour, placement).Points));
-        return Clipper.BooleanOp(ClipType.Union, paths, null, FillRule.EvenOdd, Precision);
+        var points = 0;
+        foreach (var contour in document.Contours)
+            points += contour.Points.Count * 4 + (int)contour.Kind;
+        var fingerprint = new Fingerprint(document.Contours, document.Contours.Count, points);
+        if (!ShapeCache.TryGetValue(document, out var cache) || cache.Fingerprint != fingerprint)
+        {
+            cache = new ShapeSet(fingerprint, new ConcurrentDictionary<(double, bool, bool), Shape>());
+            ShapeCache.AddOrUpdate(document, cache);
+        }
+
+        return cache.Shapes.GetOrAdd((placement.Rotation, placement.MirroredX, placement.MirroredY), key =>
+        {
+            var origin = new PartPlacement { Rotation = key.Item1, MirroredX = key.Item2, MirroredY = key.Item3 };
+            var bounds = BoundingBox.Empty;
+            var paths = new PathsD();
+            var holes = new List<PathD>();
+            foreach (var contour in document.Contours)
+            {
+                var points = contour.Points.Select(p => TransformPoint(p, origin)).ToList();
+                bounds = points.Aggregate(bounds, (box, p) => box.Expand(p));
+                if (!contour.IsClosed)
+                    continue;
+                paths.Add(ToPath(points));
+                if (contour.Kind == ContourKind.Inner)
+                    holes.Add(paths[^1]);
+            }
+
+            return new Shape(bounds, Clipper.BooleanOp(ClipType.Union, paths, null, FillRule.EvenOdd, Precision), holes);
+        });
     }
+
+    private sealed record Shape(BoundingBox Bounds, PathsD Material, List<PathD> Holes)
+    {
+        public ConcurrentDictionary<double, PathsD> Grown { get; } = new();
+    }
+
+    /// <summary>
+    /// Changes when the contour list is replaced or a contour gains or loses points or changes kind.
+    /// </summary>
+    private readonly record struct Fingerprint(List<Contour> Contours, int Count, int Points);
+
+    private sealed record ShapeSet(Fingerprint Fingerprint, ConcurrentDictionary<(double, bool, bool), Shape> Shapes);
+
+    private static readonly ConditionalWeakTable<GeometryDocument, ShapeSet> ShapeCache = new();
 
     private static bool IsInsideHole(GeometryDocument document, PartPlacement placement, PathD hole, double spacing)
     {
@@ -243,12 +292,41 @@ public static class PlacementTransform
             bounds.MinY - grow < holeBounds.top || bounds.MaxY + grow > holeBounds.bottom)
             return false;
 
-        var outside = Clipper.Difference(Grow(GetMaterial(document, placement), grow), new PathsD { hole }, FillRule.NonZero, Precision);
+        var outside = Clipper.Difference(GetGrownMaterial(document, placement, grow), new PathsD { hole }, FillRule.NonZero, Precision);
         return Math.Abs(Clipper.Area(outside)) <= 1e-6;
     }
 
-    private static PathsD Grow(PathsD paths, double delta) =>
-        Math.Abs(delta) < 1e-9 ? paths : Clipper.InflatePaths(paths, delta, JoinType.Round, EndType.Polygon, 2.0, Precision);
+    /// <summary>
+    /// Even-odd ray test.
+    /// </summary>
+    private static bool IsInside(Point2D point, List<Point2D> polygon)
+    {
+        var inside = false;
+        for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
+        {
+            if ((polygon[i].Y > point.Y) != (polygon[j].Y > point.Y) &&
+                point.X < (polygon[j].X - polygon[i].X) * (point.Y - polygon[i].Y) / (polygon[j].Y - polygon[i].Y) + polygon[i].X)
+                inside = !inside;
+        }
+        return inside;
+    }
+
+    private static bool Contains(BoundingBox outer, BoundingBox inner) =>
+        outer.IsValid && inner.IsValid && inner.MinX >= outer.MinX && inner.MinY >= outer.MinY &&
+        inner.MaxX <= outer.MaxX && inner.MaxY <= outer.MaxY;
+
+    /// <summary>
+    /// The material grown by delta, in sheet coordinates; the growing is done once per shape and
+    /// delta.
+    /// </summary>
+    private static PathsD GetGrownMaterial(GeometryDocument document, PartPlacement placement, double delta)
+    {
+        var shape = GetShape(document, placement);
+        var grown = shape.Grown.GetOrAdd(delta, d => Math.Abs(d) < 1e-9
+            ? shape.Material
+            : Clipper.InflatePaths(shape.Material, d, JoinType.Round, EndType.Polygon, 2.0, Precision));
+        return Clipper.TranslatePaths(grown, placement.X, placement.Y);
+    }
 
     private static PathD ToPath(IEnumerable<Point2D> points)
     {

@@ -85,7 +85,9 @@ public sealed class AutoNestingTests
         Assert.True(result.Success, result.ErrorMessage);
         var placed = result.Placements.Single(p => p.PartDefinitionId == small.Id);
         var bounds = PlacementTransform.GetPlacementBounds(request.Geometries[small.GeometryDocumentId], placed);
-        Assert.True(new Point2D(55, 55).DistanceTo(bounds.Center) < 30 - 18 - 2, $"small part at {bounds}");
+        // Every corner lies inside the 60 mm hole of the plate at (5, 5), one spacing clear of its edge.
+        Assert.All(new Point2D[] { new(bounds.MinX, bounds.MinY), new(bounds.MaxX, bounds.MinY), new(bounds.MinX, bounds.MaxY), new(bounds.MaxX, bounds.MaxY) },
+            corner => Assert.InRange(new Point2D(55, 55).DistanceTo(corner), 0, 30 - 2));
         Assert.False(_engine.CheckCollisions(result.Placements, request, request.Geometries));
     }
 

@@ -103,6 +103,21 @@ public sealed class PostProcessorTests
     }
 
     [Fact]
+    public void ShippedPost_IsValidWithABlockForEverySegment()
+    {
+        var manager = new PostProcessorManager();
+        manager.ScanDirectory(Path.Combine(AppContext.BaseDirectory, "posts"));
+        var info = Assert.Single(manager.GetInstalled());
+        Assert.True(info.IsValid);
+
+        var definition = manager.LoadFromFile(info.FilePath)!;
+        string[] blocks = ["PROGRAM_START", "PROGRAM_END", "TOOL_CHANGE", "RAPID", "RAPID_Z", "Z_MOVE", "CUT", "ARC_CW", "ARC_CCW",
+            "TORCH_ON", "TORCH_OFF", "PIERCE_DELAY", "THC_ON", "THC_OFF"];
+        Assert.All(blocks, b => Assert.True(definition.Blocks.ContainsKey(b), b));
+        Assert.All(new[] { "TORCH_ON", "TORCH_OFF", "THC_ON", "THC_OFF" }, v => Assert.True(definition.Variables.ContainsKey(v), v));
+    }
+
+    [Fact]
     public void Generate_WritesNumberedLinesForEverySegment()
     {
         var toolpath = ToolpathTests.Generate(new ToolpathGenerationOptions { LeadInType = LeadType.Arc });
