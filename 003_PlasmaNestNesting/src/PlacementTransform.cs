@@ -116,6 +116,7 @@ public static class PlacementTransform
         IReadOnlyList<(GeometryDocument Document, PartPlacement Placement)> obstacles,
         double spacing)
     {
+        var holePath = ToPath(boundary.Points);
         var bounds = boundary.GetBounds();
         if (!bounds.IsValid)
             return [];
@@ -135,7 +136,7 @@ public static class PlacementTransform
         }
 
         return candidates
-            .Where(p => IsInside(p, boundary.Points))
+            .Where(p => Clipper.PointInPolygon(new PointD(p.X, p.Y), holePath, Precision) == PointInPolygonResult.IsInside)
             .Where(p => !obstacleBounds.Any(b => p.X > b.MinX - spacing && p.X < b.MaxX + spacing &&
                                                 p.Y > b.MinY - spacing && p.Y < b.MaxY + spacing))
             .Distinct()
@@ -294,21 +295,6 @@ public static class PlacementTransform
 
         var outside = Clipper.Difference(GetGrownMaterial(document, placement, grow), new PathsD { hole }, FillRule.NonZero, Precision);
         return Math.Abs(Clipper.Area(outside)) <= 1e-6;
-    }
-
-    /// <summary>
-    /// Even-odd ray test.
-    /// </summary>
-    private static bool IsInside(Point2D point, List<Point2D> polygon)
-    {
-        var inside = false;
-        for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
-        {
-            if ((polygon[i].Y > point.Y) != (polygon[j].Y > point.Y) &&
-                point.X < (polygon[j].X - polygon[i].X) * (point.Y - polygon[i].Y) / (polygon[j].Y - polygon[i].Y) + polygon[i].X)
-                inside = !inside;
-        }
-        return inside;
     }
 
     private static bool Contains(BoundingBox outer, BoundingBox inner) =>
