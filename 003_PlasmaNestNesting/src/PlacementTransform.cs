@@ -239,10 +239,16 @@ public static class PlacementTransform
     /// </summary>
     private static Shape GetShape(GeometryDocument document, PartPlacement placement)
     {
-        var points = 0;
+        var kinds = 0;
+        var sum = 0.0;
         foreach (var contour in document.Contours)
-            points += contour.Points.Count * 4 + (int)contour.Kind;
-        var fingerprint = new Fingerprint(document.Contours, document.Contours.Count, points);
+        {
+            kinds = kinds * 4 + (int)contour.Kind;
+            var points = contour.Points;
+            for (var i = 0; i < points.Count; i++)
+                sum += points[i].X * (i + 1) + points[i].Y * (i + 2);
+        }
+        var fingerprint = new Fingerprint(document.Contours, document.Contours.Count, kinds, sum);
         if (!ShapeCache.TryGetValue(document, out var cache) || cache.Fingerprint != fingerprint)
         {
             cache = new ShapeSet(fingerprint, new ConcurrentDictionary<(double, bool, bool), Shape>());
@@ -276,9 +282,9 @@ public static class PlacementTransform
     }
 
     /// <summary>
-    /// Changes when the contour list is replaced or a contour gains or loses points or changes kind.
+    /// Changes when the contour list is replaced, or a contour changes kind or any of its points.
     /// </summary>
-    private readonly record struct Fingerprint(List<Contour> Contours, int Count, int Points);
+    private readonly record struct Fingerprint(List<Contour> Contours, int Count, int Kinds, double Points);
 
     private sealed record ShapeSet(Fingerprint Fingerprint, ConcurrentDictionary<(double, bool, bool), Shape> Shapes);
 
