@@ -32,7 +32,7 @@ public static class PlacementTransform
     /// </summary>
     private const int AnchorGridSteps = 8;
 
-    public static Point2D TransformPoint(Point2D point, PartPlacement placement)
+    private static Point2D TransformPoint(Point2D point, PartPlacement placement)
     {
         var x = placement.MirroredX ? -point.X : point.X;
         var y = placement.MirroredY ? -point.Y : point.Y;
