@@ -14,9 +14,6 @@ public sealed class CommandHistory
         _capacity = Math.Max(1, capacity);
     }
 
-    public bool CanUndo => _undo.Count > 0;
-    public bool CanRedo => _redo.Count > 0;
-
     /// <summary>
     /// Runs the command and records it; any redo entries are dropped.
     /// </summary>
