@@ -28,10 +28,14 @@ public sealed class AutoSaveService : IDisposable
         if (!settings.Enabled)
             return;
 
-        // An async lambda in a Timer callback is async void, so an exception from AutoSave is not
-        // caught here.
+        // An async lambda in a Timer callback is async void, so a failed recovery write is caught
+        // here; it would otherwise end the process. The next tick tries again.
         _timer = new Timer(
-            async _ => await AutoSave(),
+            async _ =>
+            {
+                try { await AutoSave(); }
+                catch (Exception) { }
+            },
             null,
             TimeSpan.FromMinutes(settings.IntervalMinutes),
             TimeSpan.FromMinutes(settings.IntervalMinutes));
@@ -43,9 +47,11 @@ public sealed class AutoSaveService : IDisposable
             return;
 
         // An unsaved project has an empty path, whose directory is null, so its recovery file goes
-        // to the current directory; all projects in one directory share this file name.
-        var dir = Path.GetDirectoryName(_projectService.Metadata.FilePath) ?? Environment.CurrentDirectory;
-        var path = Path.Combine(dir, "recovery.autosave");
+        // to the current directory, named after its tab; a saved one is named after its file.
+        var filePath = _projectService.Metadata.FilePath;
+        var dir = Path.GetDirectoryName(filePath) ?? Environment.CurrentDirectory;
+        var name = string.IsNullOrEmpty(filePath) ? _projectService.ActiveSessionId.ToString() : Path.GetFileNameWithoutExtension(filePath);
+        var path = Path.Combine(dir, $"{name}.autosave");
         await _serializer.SaveRecoveryAsync(_projectService.Current, path);
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Linq;
@@ -153,7 +154,11 @@ public sealed class ProjectSerializer : IProjectSerializer
         var backupPath = Path.Combine(backupDir, backupName);
         File.Copy(projectFilePath, backupPath, overwrite: true);
 
+        // Only names whose rest is a timestamp count, so the backups of a project named, say,
+        // "{baseName}_2" in the same folder are left alone.
         var existingBackups = Directory.GetFiles(backupDir, $"{baseName}_*.pnest")
+            .Where(f => DateTime.TryParseExact(Path.GetFileNameWithoutExtension(f)[(baseName.Length + 1)..],
+                "yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             .OrderByDescending(f => f)
             .ToList();
 

@@ -77,16 +77,17 @@ public sealed class ProjectService : IProjectService
         }
 
         // Loading happens before anything is changed, so a failed load leaves the active tab as it
-        // was.
+        // was. The project goes into the tab that was active when the open began.
+        var session = _active;
         var (project, geometries) = await _serializer.LoadAsync(filePath, cancellationToken);
-        _active.Document = project;
-        _active.Geometries.Clear();
+        session.Document = project;
+        session.Geometries.Clear();
         foreach (var (id, geo) in geometries)
-            _active.Geometries[id] = geo;
-        _active.Metadata.FilePath = filePath;
-        _active.Metadata.IsDirty = false;
-        _active.Metadata.LastSaved = File.GetLastWriteTimeUtc(filePath);
-        _active.History.Clear();
+            session.Geometries[id] = geo;
+        session.Metadata.FilePath = filePath;
+        session.Metadata.IsDirty = false;
+        session.Metadata.LastSaved = File.GetLastWriteTimeUtc(filePath);
+        session.History.Clear();
         RaiseSessionsChanged();
     }
 
@@ -149,6 +150,7 @@ public sealed class ProjectService : IProjectService
         if (string.IsNullOrEmpty(Metadata.FilePath))
             throw new InvalidOperationException("No file path set. Use SaveAsAsync.");
 
+        var session = _active;
         var path = Metadata.FilePath;
         var doc = Current;
         // The geometry map is copied so the background save does not iterate the live dictionary
@@ -156,7 +158,8 @@ public sealed class ProjectService : IProjectService
         var geoMap = Geometries.ToDictionary(kv => kv.Key, kv => kv.Value);
 
         // The file work runs off the calling thread; ConfigureAwait(true) returns to the caller's
-        // context before metadata and events are touched.
+        // context before metadata and events are touched. They belong to the tab that was saved,
+        // even if another tab is active by then.
         await Task.Run(async () =>
         {
             await _serializer.SaveAsync(doc, path, geoMap, cancellationToken).ConfigureAwait(false);
@@ -165,9 +168,9 @@ public sealed class ProjectService : IProjectService
             await _serializer.CreateBackupAsync(path).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(true);
 
-        Metadata.IsDirty = false;
-        Metadata.LastSaved = DateTime.UtcNow;
-        SessionDirtyChanged?.Invoke(this, _active.Id);
+        session.Metadata.IsDirty = false;
+        session.Metadata.LastSaved = DateTime.UtcNow;
+        SessionDirtyChanged?.Invoke(this, session.Id);
     }
 
     public async Task SaveAsAsync(string filePath, CancellationToken cancellationToken = default)

@@ -73,10 +73,15 @@ public sealed class ProjectServiceTests
         using (var zip = ZipFile.OpenRead(path))
             Assert.Contains(zip.Entries, e => e.FullName == $"parts/{geometry.Id}.dxf");
 
-        // Saves within one second must each succeed; the backup folder keeps the newest three.
+        // Saves within one second must each succeed; the backup folder keeps this project's newest
+        // three, and leaves alone the backup of "job_2" beside it.
+        var other = Path.Combine(dir.Path, "job_2.pnest");
+        File.Copy(path, other);
+        await _serializer.CreateBackupAsync(other);
         for (var i = 0; i < 4; i++)
             await service.SaveAsync();
-        Assert.Equal(3, Directory.GetFiles(Path.Combine(dir.Path, ".backup"), "job_*.pnest").Length);
+        Assert.Equal(4, Directory.GetFiles(Path.Combine(dir.Path, ".backup"), "job_*.pnest").Length);
+        Assert.Single(Directory.GetFiles(Path.Combine(dir.Path, ".backup"), "job_2_*.pnest"));
 
         await service.OpenInNewTabAsync(path);
         Assert.Equal(2, service.Sessions.Count);
@@ -90,6 +95,26 @@ public sealed class ProjectServiceTests
         var recovery = Path.Combine(dir.Path, "r.autosave");
         await _serializer.SaveRecoveryAsync(service.Current, recovery);
         Assert.Contains("\"name\": \"job\"", await File.ReadAllTextAsync(recovery));
+
+        // A save or an open still running when the user switches tab acts on the tab it began in.
+        var first = service.ActiveSessionId;
+        var draft = service.AddNewProjectTab("draft");
+        service.MarkDirty();
+        service.ActivateSession(first);
+        // A drawing of many points makes the open below read the file in more than one step.
+        service.Geometries[Guid.NewGuid()] = new GeometryDocument { Contours = { new Contour { Points = Enumerable.Range(0, 2000).Select(i => new Point2D(i, 0)).ToList() } } };
+        service.MarkDirty();
+        var saving = service.SaveAsync();
+        service.ActivateSession(draft);
+        await saving;
+        Assert.Equal(("draft *", "job"), (service.Sessions[2].TabTitle, service.Sessions[1].TabTitle));
+        service.ActivateSession(first);
+        service.Current.Parts.Clear();
+        var opening = service.OpenAsync(path);
+        service.ActivateSession(draft);
+        await opening;
+        Assert.Equal(("draft", true), (service.Current.Name, service.Metadata.IsDirty));
+        Assert.Equal((1, 2), (service.Sessions[1].Document.Parts.Count, service.Sessions[1].Geometries.Count));
 
         void AssertLoaded(ProjectService s)
         {
@@ -105,7 +130,7 @@ public sealed class ProjectServiceTests
     public async Task AutoSave_WritesRecoveryForDirtyProjectOnly()
     {
         using var dir = new TempDir();
-        var recovery = Path.Combine(dir.Path, "recovery.autosave");
+        var recovery = Path.Combine(dir.Path, "auto.autosave");
         var service = new ProjectService(_serializer);
         service.AddNewProjectTab("auto");
         service.Current.AutoSave = new AutoSaveSettings { IntervalMinutes = 0 };
@@ -118,7 +143,16 @@ public sealed class ProjectServiceTests
         }
         Assert.False(File.Exists(recovery));
 
+        // A recovery write that fails, here into a folder that is gone, leaves the process running.
         service.MarkDirty();
+        service.Metadata.FilePath = Path.Combine(dir.Path, "gone", "auto.pnest");
+        using (var failing = new AutoSaveService(service, _serializer))
+        {
+            failing.Start();
+            await Task.Delay(500);
+        }
+
+        service.Metadata.FilePath = Path.Combine(dir.Path, "auto.pnest");
         using var dirty = new AutoSaveService(service, _serializer);
         dirty.Start();
         for (var i = 0; i < 50 && !File.Exists(recovery); i++)
