@@ -33,14 +33,13 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         foreach (var contour in orderedContours)
         {
             if (!contour.IsClosed) continue;
-            operationIndex++;
 
             var op = new ToolpathOperation
             {
                 Name = $"Cut {contour.Id.ToString()[..8]}",
                 ContourId = contour.Id,
                 PartInstanceId = contour.PartInstanceId ?? Guid.Empty,
-                PierceSequence = operationIndex
+                PierceSequence = operationIndex + 1
             };
 
             var isSmallHole = contour.HoleDiameter is { } d && d < options.SmallHoleThreshold;
@@ -57,6 +56,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
                 : OffsetContour(contour, contourOffset);
 
             if (compensated.Count < 2) continue;
+            operationIndex++;
 
             var userReversed = contourReversed is not null && contourReversed.TryGetValue(contour.Id, out var rev) && rev;
             compensated = ApplyCutDirection(compensated, contour, options, userReversed);
@@ -203,7 +203,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
 
         return new ToolpathStatistics
         {
-            PartCount = document.Operations.Count,
+            PartCount = document.Operations.Select(o => o.PartInstanceId).Distinct().Count(),
             CutDistanceMm = cutDistance,
             RapidDistanceMm = rapidDistance,
             PierceCount = pierceCount,
@@ -615,9 +615,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         var sweep = endAngle - startAngle;
 
         // These lines wrap the sweep so it always runs in the arc's own direction. If start and
-        // end coincide, the sweep stays 0 and the arc counts as zero length, not as a full circle.
-        if (clockwise && sweep > 0) sweep -= 2 * Math.PI;
-        if (!clockwise && sweep < 0) sweep += 2 * Math.PI;
+        // end coincide, the arc counts as a full circle.
+        if (clockwise && sweep >= 0) sweep -= 2 * Math.PI;
+        if (!clockwise && sweep <= 0) sweep += 2 * Math.PI;
 
         return Math.Abs(sweep) * avgR;
     }
@@ -843,7 +843,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         var smallHoleIds = smallHoles.Select(c => c.Id).ToHashSet();
         var holes = closed.Where(c => c.Kind == ContourKind.Inner && !smallHoleIds.Contains(c.Id)).ToList();
         var parts = closed.Where(c => c.Kind != ContourKind.Inner && c.Kind != ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
-        var closedHoles = closed.Where(c => c.Kind == ContourKind.Outer).ToList();
+        var closedHoles = closed.Where(c => c.Kind == ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
 
         var current = start == default ? Point2D.Origin : start;
         var ordered = new List<Contour>(closed.Count);
@@ -869,10 +869,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         foreach (var p in contour.Points)
             path.Add(new Point64((long)(p.X * Scale), (long)(p.Y * Scale)));
 
-        // The offset sign follows the contour's signed area, so that a given kerf sign lands on
-        // the same side of the loop whichever way its points wind.
-        var sign = PolygonArea(contour.Points) < 0 ? -1.0 : 1.0;
-        var delta = offset * sign * Scale;
+        // ClipperOffset orients the loop itself, so a given kerf sign lands on the same side of the
+        // loop whichever way its points wind.
+        var delta = offset * Scale;
 
         var co = new ClipperOffset(miterLimit: 2.0, arcTolerance: 0.0, preserveCollinear: false, reverseSolution: false);
         var result = new Paths64();

@@ -68,6 +68,10 @@ public sealed class ToolpathTests
         Assert.True(statistics.RapidDistanceMm > 200);
 
         Assert.InRange(PlasmaToolpathGenerator.EstimateCutArea(contours), 2 * (10000 - Math.PI * 16), 2 * (10000 - Math.PI * 15.5));
+
+        // An arc that ends where it starts is a full circle.
+        var circle = new ToolpathDocument { Operations = { new ToolpathOperation { Segments = { new RapidMoveSegment(10, 0), new ArcMoveSegment(10, 0, -10, 0, true, 600) } } } };
+        Assert.Equal(20 * Math.PI, _generator.CalculateStatistics(circle, new SheetDefinition(), 0, options).CutDistanceMm, 6);
     }
 
     [Fact]
@@ -82,6 +86,17 @@ public sealed class ToolpathTests
         Assert.Contains(onPath.Operations, o => CutRange(o.Segments) == (0.0, 100.0));
         Assert.All(onPath.Operations, o => Assert.DoesNotContain(o.Segments, s => s is ThcOnSegment));
         Assert.Contains(onPath.Operations, o => o.Segments.OfType<LinearMoveSegment>().Any(m => m.Feed == 1800 && Math.Abs(m.X - 254) < 1));
+
+        // A clockwise outline gets its kerf on the same side as a counter-clockwise one, and a small
+        // round outer contour is cut once.
+        var clockwise = Shapes.Rectangle(0, 0, 100, 100);
+        clockwise.Points.Reverse();
+        var disc = Shapes.Circle(200, 50, 6);
+        disc.Kind = ContourKind.Outer;
+        var mixed = _generator.Generate([clockwise, disc], [], new Dictionary<Guid, GeometryDocument>(), new PlasmaOperation(),
+            new ToolpathGenerationOptions { ContourMethod = ContourMethod.OffsetOutside, PreferHolesFirst = true });
+        Assert.Equal([disc.Id, clockwise.Id], mixed.Operations.Select(o => o.ContourId));
+        Assert.Equal((-0.6, 100.6), CutRange(mixed.Operations[1].Segments));
     }
 
     private static (double, double) CutRange(IEnumerable<ToolpathSegment> segments)
