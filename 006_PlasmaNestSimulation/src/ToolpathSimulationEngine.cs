@@ -217,10 +217,13 @@ public sealed class ToolpathSimulationEngine : ISimulationEngine
         _stepIndex++;
         _elapsedInStep = 0.0;
         // Skipping trailing instant steps keeps the cursor on a step that takes time. If none
-        // remain, the cursor is pinned to the last step instead of running past the end.
+        // remain, the cursor is pinned to the end of the last step instead of running past it.
         SkipInstantStepsForward();
         if (_stepIndex >= _steps.Count)
+        {
             _stepIndex = Math.Max(0, _steps.Count - 1);
+            _elapsedInStep = _steps[_stepIndex].Duration;
+        }
 
         PublishSnapshot(GetStepProgress());
     }
@@ -623,11 +626,11 @@ public sealed class ToolpathSimulationEngine : ISimulationEngine
 
         // Atan2 returns values in (-π, π]. Wrapping the sweep by one full turn gives it the sign
         // of the direction: negative for clockwise, positive for counter-clockwise. Equal start
-        // and end angles give a zero sweep, not a full circle.
-        if (step.ArcClockwise && sweep > 0.0)
+        // and end angles give a full circle.
+        if (step.ArcClockwise && sweep >= 0.0)
             sweep -= Math.PI * 2.0;
 
-        if (!step.ArcClockwise && sweep < 0.0)
+        if (!step.ArcClockwise && sweep <= 0.0)
             sweep += Math.PI * 2.0;
 
         var angle = startAngle + sweep * t;
@@ -663,10 +666,10 @@ public sealed class ToolpathSimulationEngine : ISimulationEngine
         var endAngle = Math.Atan2(endY - cy, endX - cx);
         var sweep = endAngle - startAngle;
 
-        if (clockwise && sweep > 0.0)
+        if (clockwise && sweep >= 0.0)
             sweep -= Math.PI * 2.0;
 
-        if (!clockwise && sweep < 0.0)
+        if (!clockwise && sweep <= 0.0)
             sweep += Math.PI * 2.0;
 
         // Length is the absolute sweep times the radius. Example: a quarter turn at r = 10 is

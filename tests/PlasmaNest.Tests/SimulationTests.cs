@@ -52,4 +52,18 @@ public sealed class SimulationTests
         Assert.Equal(100, engine.CurrentSnapshot.ProgressPercent, 6);
         Assert.NotEmpty(snapshots);
     }
+
+    [Fact]
+    public void Replay_DrawsAFullCircleArc()
+    {
+        var operation = new ToolpathOperation { Segments = { new RapidMoveSegment(10, 0, 1.5), new TorchOnSegment(), new ArcMoveSegment(10, 0, -10, 0, false, 600) } };
+        var engine = new ToolpathSimulationEngine();
+        engine.Load(new ToolpathDocument { Operations = { operation } });
+
+        engine.Play();
+        var xs = new List<double>();
+        while (engine.Advance(0.5))
+            xs.Add(engine.CurrentSnapshot.X);
+        Assert.Contains(xs, x => x < -9);
+    }
 }
