@@ -27,7 +27,8 @@ public sealed class TechnologyResolver : ITechnologyResolver
             PierceDelay = tool.PierceDelay > 0 ? tool.PierceDelay : preset.PierceDelay,
             ThcEnabled = tool.ThcEnabled,
             RapidSpeed = machine.MaxRapid > 0 ? machine.MaxRapid : preset.RapidSpeed,
-            SafeZ = machine.SafeZ > 0 ? machine.SafeZ : 10.0,
+            SafeZ = machine.SafeZ > 0 ? machine.SafeZ :
+                    preset.SafeZ > 0 ? preset.SafeZ : 10.0,
 
             // Preset-only settings
             ContourMethod = preset.ContourMethod,

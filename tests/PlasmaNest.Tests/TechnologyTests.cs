@@ -43,11 +43,11 @@ public sealed class TechnologyTests
         var resolver = new TechnologyResolver();
         var machine = new MachineDefinition { MaxRapid = 10000, SafeZ = 0 };
         var tool = new ToolDefinition { KerfWidth = 1.6, CutFeed = 0, ThcEnabled = false };
-        var preset = new ToolpathPreset { Options = { CutSpeed = 2400, KerfWidth = 9, LeadInType = LeadType.Arc } };
+        var preset = new ToolpathPreset { Options = { CutSpeed = 2400, KerfWidth = 9, SafeZ = 25, LeadInType = LeadType.Arc } };
 
         var profile = resolver.Resolve(machine, tool, preset);
         var resolved = profile.ResolvedParameters;
-        Assert.Equal((1.6, 2400.0, 10000.0, 10.0, false, LeadType.Arc),
+        Assert.Equal((1.6, 2400.0, 10000.0, 25.0, false, LeadType.Arc),
             (resolved.KerfWidth, resolved.CutSpeed, resolved.RapidSpeed, resolved.SafeZ, resolved.ThcEnabled, resolved.LeadInType));
 
         var operation = new PlasmaOperation { Parameters = { CutSpeed = 1000, KerfWidth = 2 }, OverrideFlags = { ["CutSpeed"] = true } };
