@@ -96,9 +96,8 @@ public sealed class PostProcessorParser
             case "AUTHOR": def.Author = value; break;
             case "DESCRIPTION": def.Description = value; break;
             case "UNITS": def.Units = value; break;
-            // int.Parse throws on a non-numeric value such as "DECIMALS = three", failing the
-            // whole parse.
-            case "DECIMALS": def.DecimalPrecision = int.Parse(value); break;
+            // A non-numeric value such as "DECIMALS = three" keeps the default precision.
+            case "DECIMALS": if (int.TryParse(value, out var decimals)) def.DecimalPrecision = decimals; break;
             case "EXTENSION": def.FileExtension = value; break;
         }
     }

@@ -81,12 +81,15 @@ public sealed class PostProcessorTests
         var good = Path.Combine(dir.Path, "good.post");
         File.WriteAllText(good, Post);
         File.WriteAllText(Path.Combine(dir.Path, "bad.post"), "POSTPROCESSOR \"Bad\"");
+        var words = Path.Combine(dir.Path, "words.post");
+        File.WriteAllText(words, Post.Replace("DECIMALS = 2", "DECIMALS = three").Replace("Test Plasma", "Words"));
         var manager = new PostProcessorManager();
 
         manager.ScanDirectory(dir.Path);
-        Assert.Equal([("Bad", false), ("Test Plasma", true)], manager.GetInstalled().Select(i => (i.Name, i.IsValid)).OrderBy(i => i.Name));
+        Assert.Equal([("Bad", false), ("Test Plasma", true), ("Words", true)], manager.GetInstalled().Select(i => (i.Name, i.IsValid)).OrderBy(i => i.Name));
+        Assert.Equal(3, manager.LoadFromFile(words)!.DecimalPrecision);
         manager.ScanDirectory(Path.Combine(dir.Path, "missing"));
-        Assert.Equal(2, manager.GetInstalled().Count);
+        Assert.Equal(3, manager.GetInstalled().Count);
 
         Assert.Null(manager.LoadFromFile(Path.Combine(dir.Path, "none.post")));
         Assert.False(manager.ValidateFile(Path.Combine(dir.Path, "none.post")).IsValid);
@@ -98,7 +101,7 @@ public sealed class PostProcessorTests
 
         // Importing a file from the folder it already sits in registers it without copying.
         Assert.Equal("Test Plasma", manager.Import(good)!.Name);
-        Assert.Equal(4, manager.GetInstalled().Count);
+        Assert.Equal(5, manager.GetInstalled().Count);
         Assert.Equal(Post, File.ReadAllText(good));
     }
 
