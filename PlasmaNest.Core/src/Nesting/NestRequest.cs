@@ -1,5 +1,3 @@
-using PlasmaNest.Core.Nesting;
-
 namespace PlasmaNest.Core.Nesting;
 
 public sealed class NestRequest

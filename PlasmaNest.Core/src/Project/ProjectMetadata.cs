@@ -1,5 +1,3 @@
-using PlasmaNest.Core.Project;
-
 namespace PlasmaNest.Core.Project;
 
 /// <summary>

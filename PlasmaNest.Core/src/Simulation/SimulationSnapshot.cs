@@ -1,5 +1,3 @@
-using PlasmaNest.Core.Simulation;
-
 namespace PlasmaNest.Core.Simulation;
 
 /// <summary>

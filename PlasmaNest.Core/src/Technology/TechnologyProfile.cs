@@ -1,5 +1,3 @@
-using PlasmaNest.Core.Technology;
-
 namespace PlasmaNest.Core.Technology;
 
 public sealed class TechnologyProfile
