@@ -241,13 +241,13 @@ public sealed class ClipperNestingEngine : INestingEngine
                 if (!shelf.CanPlace(doc, placement))
                     continue;
 
-                var boundsWithSpacing = PlacementTransform.GetPlacementBounds(doc, placement);
-                if (!boundsWithSpacing.IsValid)
+                var placedBounds = PlacementTransform.GetPlacementBounds(doc, placement);
+                if (!placedBounds.IsValid)
                     continue;
 
-                var score = ScoreSheetPlacement(boundsWithSpacing, rotation);
+                var score = ScoreSheetPlacement(placedBounds, rotation);
                 var candidate = new PlacementCandidate(
-                    placement, boundsWithSpacing, boundsWithSpacing.Width * boundsWithSpacing.Height,
+                    placement, placedBounds, placedBounds.Width * placedBounds.Height,
                     score, false);
 
                 if (best is null || candidate.Score < best.Score)
@@ -557,7 +557,7 @@ public sealed class ClipperNestingEngine : INestingEngine
         if (bounds.IsValid && bounds.Width > 0 && bounds.Height > 0)
             return bounds;
 
-        var valid = PlacementTransform.GetDocumentBounds(doc);
-        return valid.IsValid ? valid : new BoundingBox(0, 0, 100, 100);
+        var documentBounds = PlacementTransform.GetDocumentBounds(doc);
+        return documentBounds.IsValid ? documentBounds : new BoundingBox(0, 0, 100, 100);
     }
 }
