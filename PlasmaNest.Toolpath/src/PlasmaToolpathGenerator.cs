@@ -4,7 +4,6 @@ using PlasmaNest.Core.Interfaces;
 using PlasmaNest.Core.Nesting;
 using PlasmaNest.Core.Technology;
 using PlasmaNest.Core.Toolpath;
-using Point64 = Clipper2Lib.Point64;
 
 namespace PlasmaNest.Toolpath;
 
@@ -71,7 +70,6 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
             // pierce height + 1, with a floor of 4. For example, pierce height 3.8 gives 4.8.
             var safeZ = options.SafeZ > options.PierceHeight ? options.SafeZ : Math.Max(options.PierceHeight + 1.0, 4.0);
             var piercePoint = compensated[0];
-            var piercePosition = piercePoint;
             // The torch pierces at the lead-in start, away from the contour. PiercePoint still
             // records the contour start.
             var rapidEntryPoint = piercePoint;
@@ -84,7 +82,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
             }
 
             op.StartPointIndex = startPointIndex;
-            op.PiercePoint = piercePosition;
+            op.PiercePoint = piercePoint;
             op.Segments.Add(new RapidMoveSegment(rapidEntryPoint.X, rapidEntryPoint.Y, safeZ));
             // The torch drops to pierce height, fires, dwells, and only then lowers to cut height.
             // Height control is switched on after the pierce and off before the torch stops.
@@ -96,7 +94,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
             if (useThc)
                 op.Segments.Add(new ThcOnSegment());
 
-            AppendLeadInSegments(op.Segments, rapidEntryPoint, piercePosition, compensated[1], options, feed, contour.Kind, pathClockwise);
+            AppendLeadInSegments(op.Segments, rapidEntryPoint, piercePoint, compensated[1], options, feed, contour.Kind, pathClockwise);
             AppendContourSegments(op.Segments, compensated, feed, options, isSmallHole, options.CutHeight);
 
             if (options.LeadOutType != LeadType.None && compensated.Count >= 2)
@@ -121,7 +119,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
     public ToolpathStatistics CalculateStatistics(ToolpathDocument document, SheetDefinition sheet, double cutAreaMm2, ToolpathGenerationOptions options)
     {
         double cutDistance = 0, rapidDistance = 0;
-        double cutSeconds = 0, rapidSeconds = 0;
+        double cutMinutes = 0, rapidMinutes = 0;
         int pierceCount = 0;
         Point2D? last = null;
 
@@ -152,13 +150,12 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
                     // moves and torch segments add neither distance nor time.
                     if (last is not null)
                     {
-                        var p1 = last.Value;
-                        var dist = p1.DistanceTo(target);
+                        var dist = last.Value.DistanceTo(target);
                         cutDistance += dist;
                         // Feeds are per minute, so this accumulates minutes, which are converted
                         // with FromMinutes below. Max(feed, 1) prevents a division by zero. For
                         // example, 3000 mm at 2000 mm/min adds 1.5.
-                        cutSeconds += dist / Math.Max(feed, 1.0);
+                        cutMinutes += dist / Math.Max(feed, 1.0);
                     }
                     last = target;
                 }
@@ -169,7 +166,7 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
                     {
                         var length = EstimateArcLength(last.Value, target, arc.I, arc.J, arc.Clockwise);
                         cutDistance += length;
-                        cutSeconds += length / Math.Max(arc.Feed, 1.0);
+                        cutMinutes += length / Math.Max(arc.Feed, 1.0);
                     }
                     last = target;
                 }
@@ -178,10 +175,9 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
                     var target = new Point2D(rapid.X, rapid.Y);
                     if (last is not null)
                     {
-                        var p1 = last.Value;
-                        var dist = p1.DistanceTo(target);
+                        var dist = last.Value.DistanceTo(target);
                         rapidDistance += dist;
-                        rapidSeconds += dist / Math.Max(options.RapidSpeed, 1.0);
+                        rapidMinutes += dist / Math.Max(options.RapidSpeed, 1.0);
                     }
                     last = target;
                 }
@@ -195,8 +191,8 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         // PierceDelay is taken as seconds per pierce. Dwell is counted only once per
         // PierceSegment.
         var pierceTime = TimeSpan.FromSeconds(pierceCount * options.PierceDelay);
-        var cutTime = TimeSpan.FromMinutes(cutSeconds);
-        var rapidTime = TimeSpan.FromMinutes(rapidSeconds);
+        var cutTime = TimeSpan.FromMinutes(cutMinutes);
+        var rapidTime = TimeSpan.FromMinutes(rapidMinutes);
         var total = cutTime + rapidTime + pierceTime;
         // With zero or negative sheet area, utilisation reports 0 rather than dividing.
         var sheetArea = sheet.UsableWidth * sheet.UsableHeight;
@@ -488,10 +484,10 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
         // loop and -1 points out of it.
         var rightX = ty;
         var rightY = -tx;
-        var towardLeft = pathClockwise ? 1.0 : -1.0;
-        var towardLoopInterior = LeadTowardLoopInterior(kind, method) ? towardLeft : -towardLeft;
-        nx = rightX * towardLoopInterior;
-        ny = rightY * towardLoopInterior;
+        var intoLoop = pathClockwise ? 1.0 : -1.0;
+        var leadSide = LeadTowardLoopInterior(kind, method) ? intoLoop : -intoLoop;
+        nx = rightX * leadSide;
+        ny = rightY * leadSide;
     }
 
     /// <summary>
@@ -837,24 +833,24 @@ public sealed class PlasmaToolpathGenerator : IToolpathGenerator
     {
         var closed = contours.Where(c => c.IsClosed).ToList();
         // Anything with a diameter under the threshold is treated as a small hole, whatever its
-        // kind. The group order is small holes, interior holes, outer parts, then closed holes,
-        // and each group continues from the end of the previous one.
+        // kind. The group order is small holes, other holes, closed contours that are neither hole
+        // nor outer, then outer contours, and each group continues from the end of the previous one.
         var smallHoles = closed.Where(c => c.HoleDiameter is { } d && d < smallHoleThreshold).ToList();
         var smallHoleIds = smallHoles.Select(c => c.Id).ToHashSet();
         var holes = closed.Where(c => c.Kind == ContourKind.Inner && !smallHoleIds.Contains(c.Id)).ToList();
-        var parts = closed.Where(c => c.Kind != ContourKind.Inner && c.Kind != ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
-        var closedHoles = closed.Where(c => c.Kind == ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
+        var otherClosed = closed.Where(c => c.Kind != ContourKind.Inner && c.Kind != ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
+        var outers = closed.Where(c => c.Kind == ContourKind.Outer && !smallHoleIds.Contains(c.Id)).ToList();
 
         var current = start == default ? Point2D.Origin : start;
         var ordered = new List<Contour>(closed.Count);
 
-        foreach (var group in new[] { smallHoles, holes, parts, closedHoles })
+        foreach (var group in new[] { smallHoles, holes, otherClosed, outers })
         {
             if (group.Count == 0) continue;
-            var ordered2 = OrderContoursByShortestTravel(group, current, preferHolesFirst: false);
-            ordered.AddRange(ordered2);
-            if (ordered2.Count > 0)
-                current = GetPiercePoint(ordered2[^1]);
+            var groupOrdered = OrderContoursByShortestTravel(group, current, preferHolesFirst: false);
+            ordered.AddRange(groupOrdered);
+            if (groupOrdered.Count > 0)
+                current = GetPiercePoint(groupOrdered[^1]);
         }
 
         return ordered;
