@@ -563,10 +563,7 @@ public sealed class ToolpathSimulationEngine : ISimulationEngine
             // A step at or under the minimum duration is shown at its end point regardless of the
             // progress passed in.
             var t = step.Duration > MinStepDurationSeconds ? Math.Clamp(stepProgress, 0.0, 1.0) : 1.0;
-            var (ix, iy, iz) = Interpolate(step, t);
-            _currentX = ix;
-            _currentY = iy;
-            _currentZ = iz;
+            (_currentX, _currentY, _currentZ) = Interpolate(step, t);
             _torchOn = step.TorchOn;
             _thcOn = step.ThcOn;
             _currentFeed = step.Feed;
