@@ -151,7 +151,7 @@ public sealed class AcadSharpDxfImporter : IDxfImporter
                 // unclamped, has too few knots or spans a zero parameter range.
                 if (nurbsPoints.Count < 2)
                 {
-                    // 2. Fallback: use AcadSharp's internal polygonal vertex evaluation
+                    // 2. Fallback: use ACadSharp's internal polygonal vertex evaluation
                     if (spline.TryPolygonalVertexes(arcPrecision, out var polyVertices) && polyVertices.Count >= 2)
                     {
                         nurbsPoints = CleanSplineVertices(polyVertices, spline);
@@ -376,8 +376,8 @@ public sealed class AcadSharpDxfImporter : IDxfImporter
         {
             var first = points[0];
             var isFirstNearOrigin = Math.Abs(first.X) < 1e-9 && Math.Abs(first.Y) < 1e-9;
-            var neighboursFarFromOrigin = points[1].DistanceTo(new Point2D(0, 0)) > 1.0
-                && points[points.Count - 1].DistanceTo(new Point2D(0, 0)) > 1.0;
+            var neighboursFarFromOrigin = points[1].DistanceTo(Point2D.Origin) > 1.0
+                && points[points.Count - 1].DistanceTo(Point2D.Origin) > 1.0;
             if (isFirstNearOrigin && neighboursFarFromOrigin)
             {
                 points.RemoveAt(0);
